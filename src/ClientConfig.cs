@@ -406,3 +406,24 @@ internal sealed class VideoStreamException : Exception
     {
     }
 }
+
+internal static class FFmpegTools
+{
+    public static Process Start(string arguments)
+    {
+        var local = Path.Combine(AppContext.BaseDirectory, "ffmpeg.exe");
+        return Process.Start(new ProcessStartInfo(File.Exists(local) ? local : "ffmpeg", arguments)
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            UseShellExecute = false,
+            CreateNoWindow = true
+        })!;
+    }
+}
+
+internal static class NativeScreen
+{
+    public static System.Drawing.Rectangle PrimaryBounds() => WinForms.Screen.PrimaryScreen!.Bounds;
+}
