@@ -1,7 +1,10 @@
+using System.ComponentModel;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Windows;
+using Microsoft.Win32;
+using WinForms = System.Windows.Forms;
 
 namespace BelvaTix.DesktopClient;
 
@@ -11,12 +14,30 @@ public partial class MainWindow : Window
     private static readonly JsonSerializerOptions ConfigJsonOptions = new() { WriteIndented = true };
 
     private ClientConfig _config = new();
+    private WinForms.NotifyIcon? _tray;
+    private bool _exiting;
 
     public MainWindow()
     {
         InitializeComponent();
         LoadConfig();
         OwnIdText.Text = FormatDeviceIdForSessionList( _config.DeviceId );
+        if ( AppRuntime.IsSystemAgent )
+        {
+            return;
+        }
+        DataContext = _config;
+        RefreshSessions();
+        _tray = new WinForms.NotifyIcon { Icon = System.Drawing.SystemIcons.Application, Text = "BelvaTix", ContextMenuStrip = new WinForms.ContextMenuStrip() };
+        _tray.ContextMenuStrip.Items.Add( "Открыть", null, ( _, _ ) => ShowFromTray() );
+        _tray.ContextMenuStrip.Items.Add( "Выход", null, ( _, _ ) =>
+        {
+            _exiting = true;
+            Close();
+        } );
+        _tray.DoubleClick += ( _, _ ) => ShowFromTray();
+        IsVisibleChanged += ( _, _ ) => UpdateTray();
+        UpdateTray();
     }
 
     public static string FormatDeviceIdForSessionList( string deviceId ) =>
@@ -37,6 +58,60 @@ public partial class MainWindow : Window
         }
         Activate();
     }
+
+    protected override void OnClosing( CancelEventArgs e )
+    {
+        if ( _config.MinimizeToTray && !_exiting )
+        {
+            e.Cancel = true;
+            Hide();
+        }
+        base.OnClosing( e );
+    }
+
+    protected override void OnClosed( EventArgs e )
+    {
+        _tray?.Dispose();
+        base.OnClosed( e );
+    }
+
+    private void Setting_Changed( object sender, RoutedEventArgs e )
+    {
+        SaveConfig();
+        using var run = Registry.CurrentUser.CreateSubKey( @"Software\Microsoft\Windows\CurrentVersion\Run" );
+        if ( _config.StartWithWindows )
+        {
+            run.SetValue( "BelvaTix", $"\"{Environment.ProcessPath}\"" );
+        }
+        else
+        {
+            run.DeleteValue( "BelvaTix", false );
+        }
+        UpdateTray();
+    }
+
+    private void SetPassword_Click( object sender, RoutedEventArgs e )
+    {
+        if ( AccessPasswordBox.Password.Length == 0 )
+        {
+            SetStatus( "Введите пароль доступа." );
+            return;
+        }
+        _config.Password = PasswordSecret.Create( AccessPasswordBox.Password );
+        AccessPasswordBox.Clear();
+        SaveConfig();
+        SetStatus( "Пароль доступа сохранён." );
+    }
+
+    private void UpdateTray()
+    {
+        if ( _tray is not null )
+        {
+            _tray.Visible = _config.AlwaysShowTrayIcon || !IsVisible;
+        }
+    }
+
+    private void RefreshSessions() => SessionsList.ItemsSource = _config.SavedSessions.Concat( _config.RecentSessions ).Select( SessionListItem.From ).ToList();
 
     private void LoadConfig()
     {
