@@ -212,6 +212,95 @@ internal static class BinaryFrameProtocol
     }
 }
 
+internal sealed class RelayMessage
+{
+    public string Type { get; set; } = "";
+    public string? TargetId { get; set; }
+    public string? SourceId { get; set; }
+    public string? DeviceId { get; set; }
+    public string? RelayToken { get; set; }
+    public string? SourceName { get; set; }
+    public bool UsePassword { get; set; }
+    public string? Salt { get; set; }
+    public int Iterations { get; set; }
+    public string? Nonce { get; set; }
+    public string? Proof { get; set; }
+    public ClipboardPayload? Clipboard { get; set; }
+    public string? Message { get; set; }
+}
+
+internal sealed class RelayConnection : IDisposable
+{
+    public static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
+
+    private readonly ClientWebSocket _socket = new();
+    private readonly SemaphoreSlim _sendLock = new(1, 1);
+    private string _deviceId = "";
+
+    public async Task Connect(string serverUrl, string deviceId, string relayToken)
+    {
+        _deviceId = deviceId;
+        await _socket.ConnectAsync(new Uri(serverUrl), CancellationToken.None);
+        await Send(new RelayMessage { Type = "register", DeviceId = deviceId, RelayToken = relayToken });
+    }
+
+    public Task Send(RelayMessage message)
+    {
+        message.SourceId = _deviceId;
+        return Send(JsonSerializer.SerializeToUtf8Bytes(message, JsonOptions), WebSocketMessageType.Text);
+    }
+
+    public Task SendVideo(string targetId, string sourceName, int width, int height, byte[] chunk)
+    {
+        var header = new BinaryFrameHeader { Type = "video", TargetId = targetId, SourceId = _deviceId, SourceName = sourceName, Width = width, Height = height };
+        return Send(BinaryFrameProtocol.Write(header, chunk, JsonOptions), WebSocketMessageType.Binary);
+    }
+
+    public async Task Receive(Func<RelayMessage, Task> messageReady, Action<byte[]> binaryReady)
+    {
+        var buffer = new byte[64 * 1024];
+        while (_socket.State == WebSocketState.Open)
+        {
+            using var message = new MemoryStream();
+            WebSocketReceiveResult result;
+            do
+            {
+                result = await _socket.ReceiveAsync(buffer, CancellationToken.None);
+                message.Write(buffer, 0, result.Count);
+            }
+            while (!result.EndOfMessage);
+
+            if (result.MessageType == WebSocketMessageType.Binary)
+            {
+                binaryReady(message.ToArray());
+            }
+            else if (result.MessageType == WebSocketMessageType.Text)
+            {
+                await messageReady(JsonSerializer.Deserialize<RelayMessage>(message.ToArray(), JsonOptions)!);
+            }
+        }
+    }
+
+    private async Task Send(byte[] data, WebSocketMessageType type)
+    {
+        await _sendLock.WaitAsync();
+        try
+        {
+            await _socket.SendAsync(data, type, true, CancellationToken.None);
+        }
+        finally
+        {
+            _sendLock.Release();
+        }
+    }
+
+    public void Dispose()
+    {
+        _socket.Dispose();
+        _sendLock.Dispose();
+    }
+}
+
 internal sealed class VideoEncoder : IDisposable
 {
     private readonly Process _process;
@@ -426,4 +515,20 @@ internal static class FFmpegTools
 internal static class NativeScreen
 {
     public static System.Drawing.Rectangle PrimaryBounds() => WinForms.Screen.PrimaryScreen!.Bounds;
+
+    public static RawScreenFrame Capture()
+    {
+        var bounds = PrimaryBounds();
+        using var bitmap = new System.Drawing.Bitmap(bounds.Width, bounds.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+        using (var graphics = System.Drawing.Graphics.FromImage(bitmap))
+        {
+            graphics.CopyFromScreen(bounds.Location, System.Drawing.Point.Empty, bounds.Size);
+        }
+
+        var data = bitmap.LockBits(new System.Drawing.Rectangle(System.Drawing.Point.Empty, bounds.Size), System.Drawing.Imaging.ImageLockMode.ReadOnly, bitmap.PixelFormat);
+        var bytes = new byte[bounds.Width * bounds.Height * 4];
+        System.Runtime.InteropServices.Marshal.Copy(data.Scan0, bytes, 0, bytes.Length);
+        bitmap.UnlockBits(data);
+        return new RawScreenFrame(bytes, bounds.Width, bounds.Height);
+    }
 }

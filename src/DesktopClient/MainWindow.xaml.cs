@@ -16,6 +16,10 @@ public partial class MainWindow : Window
     private ClientConfig _config = new();
     private WinForms.NotifyIcon? _tray;
     private bool _exiting;
+    private RelayConnection? _relay;
+    private readonly Dictionary<string, string> _nonces = new();
+    private string? _streamViewerId;
+    private CancellationTokenSource? _streamCancellation;
 
     public MainWindow()
     {
@@ -38,15 +42,23 @@ public partial class MainWindow : Window
         _tray.DoubleClick += ( _, _ ) => ShowFromTray();
         IsVisibleChanged += ( _, _ ) => UpdateTray();
         UpdateTray();
+        if ( _config.AutoConnectServer )
+        {
+            _ = RunConnection();
+        }
     }
 
     public static string FormatDeviceIdForSessionList( string deviceId ) =>
         string.Join( " ", deviceId.Replace( " ", "" ).Chunk( 3 ).Select( x => new string( x ) ) );
 
-    public Task StartHeadlessAgent()
+    public async Task StartHeadlessAgent()
     {
-        LoadConfig();
-        return Task.CompletedTask;
+        while ( true )
+        {
+            LoadConfig();
+            await RunConnection();
+            await Task.Delay( 5000 );
+        }
     }
 
     public void ShowFromTray()
@@ -101,6 +113,135 @@ public partial class MainWindow : Window
         AccessPasswordBox.Clear();
         SaveConfig();
         SetStatus( "Пароль доступа сохранён." );
+    }
+
+    private async void ConnectServer_Click( object sender, RoutedEventArgs e ) => await RunConnection();
+
+    private async Task RunConnection()
+    {
+        if ( _relay is not null )
+        {
+            return;
+        }
+        using var relay = _relay = new RelayConnection();
+        try
+        {
+            SetStatus( "Подключение к серверу..." );
+            await relay.Connect( _config.ServerUrl, _config.DeviceId, _config.RelayToken );
+            SetStatus( "Подключено к серверу." );
+            await relay.Receive( HandleMessage, HandleFrame );
+            SetStatus( "Отключено от сервера." );
+        }
+        catch ( Exception ex )
+        {
+            SetStatus( "Нет связи с сервером: " + ex.Message );
+        }
+        finally
+        {
+            _relay = null;
+            StopStreaming();
+        }
+    }
+
+    private async Task Send( RelayMessage message )
+    {
+        try
+        {
+            await ( _relay ?? throw new InvalidOperationException( "нет подключения к серверу." ) ).Send( message );
+        }
+        catch ( Exception ex )
+        {
+            SetStatus( "Сообщение не отправлено: " + ex.Message );
+        }
+    }
+
+    private async Task HandleMessage( RelayMessage message )
+    {
+        var sourceId = message.SourceId ?? "";
+        switch ( message.Type )
+        {
+            case "access-request" when message.UsePassword && _config.AllowPasswordAccess && _config.Password is not null:
+                _nonces[ sourceId ] = PasswordSecret.CreateNonce();
+                await Send( new RelayMessage { Type = "password-challenge", TargetId = sourceId, Salt = _config.Password.Salt, Iterations = _config.Password.Iterations, Nonce = _nonces[ sourceId ] } );
+                break;
+            case "access-request" when _config.AllowPromptAccess && !AppRuntime.IsSystemAgent:
+                _ = Dispatcher.InvokeAsync( async () =>
+                {
+                    var dialog = new AccessRequestWindow( sourceId, message.SourceName ?? "" );
+                    dialog.ShowDialog();
+                    await Answer( sourceId, dialog.Accepted );
+                } );
+                break;
+            case "access-request":
+                await Answer( sourceId, false );
+                break;
+            case "password-proof":
+                await Answer( sourceId, _nonces.Remove( sourceId, out var nonce ) && _config.Password?.VerifyProof( nonce, message.Proof ?? "" ) == true );
+                break;
+            case "disconnect" when sourceId == _streamViewerId:
+                StopStreaming();
+                SetStatus( "Трансляция экрана завершена." );
+                break;
+            case "error":
+                SetStatus( message.Message ?? "" );
+                break;
+        }
+    }
+
+    private void HandleFrame( byte[] frame )
+    {
+    }
+
+    private async Task Answer( string viewerId, bool accepted )
+    {
+        await Send( new RelayMessage { Type = accepted ? "access-accepted" : "access-rejected", TargetId = viewerId, SourceName = Environment.MachineName } );
+        if ( !accepted || _relay is not { } relay )
+        {
+            return;
+        }
+        StopStreaming();
+        _streamViewerId = viewerId;
+        _streamCancellation = new CancellationTokenSource();
+        var token = _streamCancellation.Token;
+        _ = Task.Run( () => StreamScreen( relay, viewerId, token ) );
+        SetStatus( "Трансляция экрана для " + FormatDeviceIdForSessionList( viewerId ) );
+    }
+
+    private async Task StreamScreen( RelayConnection relay, string viewerId, CancellationToken token )
+    {
+        try
+        {
+            H264ScreenStreamer? streamer = null;
+            try
+            {
+                streamer = new H264ScreenStreamer( chunk => relay.SendVideo( viewerId, Environment.MachineName, streamer!.Width, streamer.Height, chunk ), _ => Task.CompletedTask );
+                using ( streamer )
+                {
+                    await streamer.Run( token );
+                }
+            }
+            catch ( VideoStreamException )
+            {
+                var size = NativeScreen.PrimaryBounds();
+                using var encoder = new VideoEncoder( size.Width, size.Height, chunk => relay.SendVideo( viewerId, Environment.MachineName, size.Width, size.Height, chunk ) );
+                while ( !token.IsCancellationRequested )
+                {
+                    encoder.WriteFrame( NativeScreen.Capture().BgraBytes );
+                    await Task.Delay( 50 );
+                }
+            }
+        }
+        catch ( Exception ex )
+        {
+            SetStatus( "Трансляция экрана остановлена: " + ex.Message );
+        }
+    }
+
+    private void StopStreaming()
+    {
+        _streamCancellation?.Cancel();
+        _streamCancellation = null;
+        _streamViewerId = null;
     }
 
     private void UpdateTray()
