@@ -377,6 +377,57 @@ internal sealed class VideoEncoder : IDisposable
     }
 }
 
+internal sealed class VideoDecoder : IDisposable
+{
+    private readonly Process _process;
+    private readonly Task _stdoutTask;
+    private readonly Task _stderrTask;
+
+    public VideoDecoder(int width, int height, Action<RawScreenFrame> frameReady)
+    {
+        _process = FFmpegTools.Start("-hide_banner -loglevel warning -probesize 32 -analyzeduration 0 -flags low_delay -f h264 -i pipe:0 -f rawvideo -pix_fmt bgra pipe:1");
+        _stdoutTask = Task.Run(async () =>
+        {
+            var stream = _process.StandardOutput.BaseStream;
+            while (true)
+            {
+                var frame = new byte[width * height * 4];
+                if (await stream.ReadAtLeastAsync(frame, frame.Length, throwOnEndOfStream: false) < frame.Length)
+                {
+                    return;
+                }
+
+                frameReady(new RawScreenFrame(frame, width, height));
+            }
+        });
+        _stderrTask = Task.Run(() => _process.StandardError.BaseStream.CopyToAsync(Stream.Null));
+    }
+
+    public void Write(byte[] chunk)
+    {
+        if (_process.HasExited)
+        {
+            return;
+        }
+
+        _process.StandardInput.BaseStream.Write(chunk, 0, chunk.Length);
+        _process.StandardInput.BaseStream.Flush();
+    }
+
+    public void Dispose()
+    {
+        try
+        {
+            _process.Kill(entireProcessTree: true);
+        }
+        catch
+        {
+        }
+
+        _process.Dispose();
+    }
+}
+
 internal sealed class H264ScreenStreamer : IDisposable
 {
     private readonly Process _process;

@@ -1,8 +1,13 @@
 using System.ComponentModel;
 using System.IO;
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using Microsoft.Win32;
 using WinForms = System.Windows.Forms;
 
@@ -20,6 +25,11 @@ public partial class MainWindow : Window
     private readonly Dictionary<string, string> _nonces = new();
     private string? _streamViewerId;
     private CancellationTokenSource? _streamCancellation;
+    private PendingPasswordRequest? _pending;
+    private string? _viewedHostId;
+    private Window? _viewer;
+    private Image? _viewerImage;
+    private VideoDecoder? _decoder;
 
     public MainWindow()
     {
@@ -178,6 +188,17 @@ public partial class MainWindow : Window
             case "password-proof":
                 await Answer( sourceId, _nonces.Remove( sourceId, out var nonce ) && _config.Password?.VerifyProof( nonce, message.Proof ?? "" ) == true );
                 break;
+            case "password-challenge" when _pending is not null && sourceId == _pending.RemoteId:
+                await Send( new RelayMessage { Type = "password-proof", TargetId = sourceId, Nonce = message.Nonce, Proof = PasswordSecret.CreateProof( _pending.Password, message.Salt ?? "", message.Iterations, message.Nonce ?? "" ) } );
+                break;
+            case "access-accepted" when _pending is not null && sourceId == _pending.RemoteId:
+                RememberSession( _pending, message.SourceName ?? "" );
+                _pending = null;
+                OpenViewer( sourceId, message.SourceName ?? "" );
+                break;
+            case "access-rejected":
+                SetStatus( "Доступ отклонён." );
+                break;
             case "disconnect" when sourceId == _streamViewerId:
                 StopStreaming();
                 SetStatus( "Трансляция экрана завершена." );
@@ -188,8 +209,85 @@ public partial class MainWindow : Window
         }
     }
 
-    private void HandleFrame( byte[] frame )
+    private void HandleFrame( byte[] data )
     {
+        if ( !BinaryFrameProtocol.TryRead( data, out var header, out var payload ) || header.Type != "video" || header.SourceId != _viewedHostId )
+        {
+            return;
+        }
+        _decoder ??= new VideoDecoder( header.Width, header.Height, frame => Dispatcher.InvokeAsync( () => DrawFrame( frame ) ) );
+        _decoder.Write( payload );
+    }
+
+    private void DrawFrame( RawScreenFrame frame )
+    {
+        if ( _viewerImage is null )
+        {
+            return;
+        }
+        var bitmap = _viewerImage.Source as WriteableBitmap ?? new WriteableBitmap( frame.Width, frame.Height, 96, 96, PixelFormats.Bgra32, null );
+        bitmap.WritePixels( new Int32Rect( 0, 0, frame.Width, frame.Height ), frame.BgraBytes, frame.Width * 4, 0 );
+        _viewerImage.Source = bitmap;
+    }
+
+    private async void Connect_Click( object sender, RoutedEventArgs e ) =>
+        await ConnectTo( RemoteIdBox.Text, RemotePasswordBox.Password, RememberPasswordBox.IsChecked == true );
+
+    private async void SessionsList_MouseDoubleClick( object sender, MouseButtonEventArgs e )
+    {
+        if ( SessionsList.SelectedItem is not SessionListItem item )
+        {
+            return;
+        }
+        var saved = _config.SavedSessions.FirstOrDefault( x => x.DeviceId == item.DeviceId && x.ProtectedPassword.Length > 0 );
+        var password = saved is null ? "" : Encoding.UTF8.GetString( ProtectedData.Unprotect( Convert.FromBase64String( saved.ProtectedPassword ), null, DataProtectionScope.CurrentUser ) );
+        await ConnectTo( item.DeviceId, password, saved is not null );
+    }
+
+    private async Task ConnectTo( string remoteId, string password, bool rememberPassword )
+    {
+        remoteId = remoteId.Replace( " ", "" );
+        if ( remoteId.Length == 0 )
+        {
+            SetStatus( "Введите ID удалённого компьютера." );
+            return;
+        }
+        _viewer?.Close();
+        _pending = new PendingPasswordRequest( remoteId, password, rememberPassword );
+        SetStatus( "Запрос доступа к " + FormatDeviceIdForSessionList( remoteId ) + "..." );
+        await Send( new RelayMessage { Type = "access-request", TargetId = remoteId, SourceName = Environment.MachineName, UsePassword = password.Length > 0 } );
+    }
+
+    private void RememberSession( PendingPasswordRequest request, string name )
+    {
+        var now = DateTimeOffset.UtcNow;
+        _config.RecentSessions.RemoveAll( x => x.DeviceId == request.RemoteId );
+        _config.RecentSessions.Insert( 0, new RemoteSessionInfo { DeviceId = request.RemoteId, Name = name, LastConnectedAtUtc = now } );
+        if ( request.RememberPassword )
+        {
+            var protectedPassword = ProtectedData.Protect( Encoding.UTF8.GetBytes( request.Password ), null, DataProtectionScope.CurrentUser );
+            _config.SavedSessions.RemoveAll( x => x.DeviceId == request.RemoteId );
+            _config.SavedSessions.Insert( 0, new RemoteSessionInfo { DeviceId = request.RemoteId, Name = name, LastConnectedAtUtc = now, ProtectedPassword = Convert.ToBase64String( protectedPassword ) } );
+        }
+        SaveConfig();
+        RefreshSessions();
+    }
+
+    private void OpenViewer( string hostId, string name )
+    {
+        var viewer = _viewer = new Window { Title = $"{name} ({FormatDeviceIdForSessionList( hostId )})", Width = 1280, Height = 760, Content = _viewerImage = new Image() };
+        _viewedHostId = hostId;
+        viewer.Closed += async ( _, _ ) =>
+        {
+            _viewer = null;
+            _viewerImage = null;
+            _viewedHostId = null;
+            _decoder?.Dispose();
+            _decoder = null;
+            await Send( new RelayMessage { Type = "disconnect", TargetId = hostId } );
+        };
+        viewer.Show();
+        SetStatus( "Подключено к " + FormatDeviceIdForSessionList( hostId ) );
     }
 
     private async Task Answer( string viewerId, bool accepted )
