@@ -199,6 +199,9 @@ public partial class MainWindow : Window
             case "access-rejected":
                 SetStatus( "Доступ отклонён." );
                 break;
+            case "clipboard" when message.Clipboard is not null && ( sourceId == _viewedHostId || sourceId == _streamViewerId ):
+                SetStatus( "Получен буфер обмена: " + ClipboardBridge.Apply( message.Clipboard ) );
+                break;
             case "disconnect" when sourceId == _streamViewerId:
                 StopStreaming();
                 SetStatus( "Трансляция экрана завершена." );
@@ -242,6 +245,26 @@ public partial class MainWindow : Window
         var saved = _config.SavedSessions.FirstOrDefault( x => x.DeviceId == item.DeviceId && x.ProtectedPassword.Length > 0 );
         var password = saved is null ? "" : Encoding.UTF8.GetString( ProtectedData.Unprotect( Convert.FromBase64String( saved.ProtectedPassword ), null, DataProtectionScope.CurrentUser ) );
         await ConnectTo( item.DeviceId, password, saved is not null );
+    }
+
+    private async void SendClipboard_Click( object sender, RoutedEventArgs e )
+    {
+        var peerId = _viewedHostId ?? _streamViewerId;
+        if ( peerId is null )
+        {
+            SetStatus( "Нет активного сеанса для передачи буфера обмена." );
+            return;
+        }
+        try
+        {
+            var payload = ClipboardBridge.Capture();
+            SetStatus( "Отправлен буфер обмена: " + ClipboardBridge.Describe( payload ) );
+            await Send( new RelayMessage { Type = "clipboard", TargetId = peerId, Clipboard = payload } );
+        }
+        catch ( InvalidOperationException ex )
+        {
+            SetStatus( ex.Message );
+        }
     }
 
     private async Task ConnectTo( string remoteId, string password, bool rememberPassword )
