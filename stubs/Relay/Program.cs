@@ -83,7 +83,7 @@ sealed class Device(WebSocket socket)
         {
             await socket.SendAsync(data, type, true, CancellationToken.None);
         }
-        catch (Exception exception) when (exception is WebSocketException or InvalidOperationException)
+        catch (WebSocketException)
         {
             // The target went away; its own loop removes it.
         }
