@@ -380,13 +380,11 @@ internal sealed class VideoEncoder : IDisposable
 internal sealed class VideoDecoder : IDisposable
 {
     private readonly Process _process;
-    private readonly Task _stdoutTask;
-    private readonly Task _stderrTask;
 
     public VideoDecoder(int width, int height, Action<RawScreenFrame> frameReady)
     {
         _process = FFmpegTools.Start("-hide_banner -loglevel warning -probesize 32 -analyzeduration 0 -flags low_delay -f h264 -i pipe:0 -f rawvideo -pix_fmt bgra pipe:1");
-        _stdoutTask = Task.Run(async () =>
+        _ = Task.Run(async () =>
         {
             var stream = _process.StandardOutput.BaseStream;
             while (true)
@@ -400,7 +398,7 @@ internal sealed class VideoDecoder : IDisposable
                 frameReady(new RawScreenFrame(frame, width, height));
             }
         });
-        _stderrTask = Task.Run(() => _process.StandardError.BaseStream.CopyToAsync(Stream.Null));
+        _ = Task.Run(() => _process.StandardError.BaseStream.CopyToAsync(Stream.Null));
     }
 
     public void Write(byte[] chunk)
