@@ -243,7 +243,15 @@ public partial class MainWindow : Window
             return;
         }
         var saved = _config.SavedSessions.FirstOrDefault( x => x.DeviceId == item.DeviceId && x.ProtectedPassword.Length > 0 );
-        var password = saved is null ? "" : Encoding.UTF8.GetString( ProtectedData.Unprotect( Convert.FromBase64String( saved.ProtectedPassword ), null, DataProtectionScope.CurrentUser ) );
+        var password = "";
+        try
+        {
+            password = saved is null ? "" : Encoding.UTF8.GetString( ProtectedData.Unprotect( Convert.FromBase64String( saved.ProtectedPassword ), null, DataProtectionScope.CurrentUser ) );
+        }
+        catch ( CryptographicException )
+        {
+            saved = null;
+        }
         await ConnectTo( item.DeviceId, password, saved is not null );
     }
 
